@@ -15,6 +15,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
     using RestSharp;
     using HtmlDocument = HtmlAgilityPack.HtmlDocument;
     using Models;
+    using PayX = Models.PayX;
     using WelraRix.Eftpos.Base;
     using static PayXCloudLinkController;
 
