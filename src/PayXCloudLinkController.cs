@@ -318,6 +318,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 					base.LoadLastCompletedTransaction();
 					if (_EftposAction == null)
 					{
+						_EftposAction = new EftposAction { ActionToDo = EftposAction.eAction.SETTLE };
 						_EftposAction.EftposStatus = EftposAction.eStatus.FAILED;
 						_EftposAction.Message = "The details for the last Eftpos receipt could not be found.";
 						_SimpleActionForm.DialogResult = DialogResult.OK;
