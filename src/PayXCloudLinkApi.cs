@@ -485,7 +485,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
         private IbisResponse Execute(RestRequest request, string function, bool isRecovery)
         {
             var baseUri = new Uri(BaseUrl);
-            var uri = new Uri(baseUri, "/" + function);
+            var uri = new Uri(baseUri, baseUri.AbsolutePath.TrimEnd('/') + "/" + function);
 
             var client = new RestClient{ BaseUrl = uri, FailOnDeserializationError = true };
             OnLog($"Calling {uri}", isRecovery);

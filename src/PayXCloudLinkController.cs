@@ -90,17 +90,17 @@ namespace WelraRix.Eftpos.PayXCloudLink
 						// handler may run on another thread.
 						_RecoverTransactionForm.BeginInvoke(
 							new BasicDelegate(UpdateRecoverTransactionForm));
-						return;
+						break;
 					case EftposAction.eStatus.PROGRESS:
 						_EftposAction.Message = ibisResp.ErrorMsg ?? ibisResp.TransactionResponse;
 						_RecoverTransactionForm.BeginInvoke(
 							new BasicDelegate(UpdateRecoverTransactionForm));
-						return;
+						break;
 					case EftposAction.eStatus.FAILED:
 						_EftposAction.Message = LastPurchaseRefundFeedback;
 						_RecoverTransactionForm.BeginInvoke(
 							new BasicDelegate(UpdateRecoverTransactionForm));
-						return;
+						break;
 					default:
 						string msg = $"There were problems communicating with the EFTPOS hardware" +
 							$"{Environment.NewLine}" +
@@ -110,7 +110,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 						_EftposAction.Message = msg;
 						_RecoverTransactionForm.BeginInvoke(
 							new BasicDelegate(UpdateRecoverTransactionForm));
-						return;
+						break;
 				}
 			}
 
@@ -255,6 +255,8 @@ namespace WelraRix.Eftpos.PayXCloudLink
 							System.Windows.Forms.Cursor.Current = Cursors.Default;
 							f.ShowDialog();
 						}
+						// Set to null so a recovery started below does not reach the disposed form.
+						_PurchaseRefundForm = null;
 						base.LogAdd("DoTransaction: form exited");
 
 						// Recover any Incomplete Transactions - uses a different form
@@ -268,7 +270,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 					}
 				default:
 					throw new ArgumentException(
-						$"ActionToDo: {this._EftposAction.ToString()} not implemented or incorrect value passed");
+						$"ActionToDo: {this._EftposAction.ActionToDo} not implemented or incorrect value passed");
 			}
 
 			// This runs after recovery so the caller gets the final status. INITIALISE and the

@@ -326,7 +326,7 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
 		}
 
 		[Fact]
-		public void Reset_during_the_wait_recovers_the_outcome()
+		public void Reset_during_the_wait_recovers_and_saves_the_outcome()
 		{
 			var controller = new PayXCloudLinkController(Settings(printOnTerminal: true), BaseUrl);
 			var action = Action(EftposAction.eAction.PURCHASE, 7.50m);
@@ -346,6 +346,11 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
 			Assert.Equal($"{action.IbisTxnRef}|TRAN 000001", action.ProviderTxnRef);
 			Assert.Contains("Beginning ExecuteRecovery", File.ReadAllText(controller.LogFileName));
 			Assert.Single(TerminalReceipts());
+			// The recovered outcome is saved as the last completed transaction: SETTLE reprints it.
+			var settle = Action(EftposAction.eAction.SETTLE);
+			OnUiThread(() => controller.DoTransaction(settle), IsErrorBox);
+			Assert.Equal(EftposAction.eStatus.SUCCESS, settle.EftposStatus);
+			Assert.Equal(2, TerminalReceipts().Length);
 		}
 
 		[Fact]
