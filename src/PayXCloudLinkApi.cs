@@ -529,11 +529,11 @@ namespace WelraRix.Eftpos.PayXCloudLink
             var padded16ByteTimeStampString = ts.PadRight(16, '0');
 
             var padded32ByteTimeStampBytes = Encoding.UTF8.GetBytes(padded32ByteTimeStampString);
-            var paddied16ByteTimeStampBytes = Encoding.UTF8.GetBytes(padded16ByteTimeStampString);
+            var padded16ByteTimeStampBytes = Encoding.UTF8.GetBytes(padded16ByteTimeStampString);
             using (var aesObj = Aes.Create())
             {
                 aesObj.Key = padded32ByteTimeStampBytes;
-                aesObj.IV = paddied16ByteTimeStampBytes;
+                aesObj.IV = padded16ByteTimeStampBytes;
 
              
                 aesObj.Mode = CipherMode.CBC;
@@ -543,10 +543,10 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                 var apiKeyBytes = Encoding.UTF8.GetBytes(ApiKey);
 
-                var base64EncodedEnformationByteData =
+                var base64EncryptedApiKey =
                     Convert.ToBase64String(encryptor.TransformFinalBlock(apiKeyBytes, 0, apiKeyBytes.Length));
 
-                return base64EncodedEnformationByteData;
+                return base64EncryptedApiKey;
             }
         }
 
