@@ -51,9 +51,9 @@ namespace WelraRix.Eftpos.PayXCloudLink.Models.PayX
 		/// Only status 1 (TransactionCompleted) or 7 (TransactionProcessed) counts as complete. Any
 		/// other status, or a missing data or Response, counts as incomplete.
 		/// </summary>
-		public bool IsComplete => (this != null)
-				&& data?.Response?.Status != null 
-				&& (data.Response.Status == 1 || data.Response.Status == 7);
+		public bool IsComplete => data?.Response?.Status != null 
+				&& (data.Response.Status == (int)eResponseStatus.TransactionCompleted
+					|| data.Response.Status == (int)eResponseStatus.TransactionProcessed);
 		/// <summary>
 		/// Null-safe, so an empty or partial response counts as no error.
 		/// </summary>
