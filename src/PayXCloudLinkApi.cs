@@ -179,8 +179,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     merchant = MerchantId
                 };
 
-                var response = ExecutePostRequest(request, "refund", false);
-                return response;
+                return ExecutePostRequest(request, "refund", false);
             }
             catch (Exception ex)
             {
@@ -205,8 +204,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     merchant = MerchantId
                 };
 
-                var response = ExecutePostRequest(request, "payment", false);
-                return response;
+                return ExecutePostRequest(request, "payment", false);
             }
             catch (Exception ex)
             {
@@ -226,8 +224,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     printData=printData,
                 };
 
-                var response = ExecutePostRequest(request, "print", isRecovery);
-                return response;
+                return ExecutePostRequest(request, "print", isRecovery);
             }
             catch (Exception ex)
             {
@@ -300,10 +297,8 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
         public bool IsValidBaseUrl()
         {
-            var url = BaseUrl;
-            var isValid = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) &&
-                          (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
-            return isValid;
+            return Uri.TryCreate(BaseUrl, UriKind.Absolute, out Uri uri) &&
+                   (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
         }
 
 
@@ -478,8 +473,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
             OnLog("Executing Request:" + function,isRecovery);
             OnLog(JsonConvert.SerializeObject(request), isRecovery);
 
-            var response = Execute(restRequest, function, isRecovery);
-            return response;
+            return Execute(restRequest, function, isRecovery);
         }
 
         private IbisResponse Execute(RestRequest request, string function, bool isRecovery)
@@ -543,10 +537,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                 var apiKeyBytes = Encoding.UTF8.GetBytes(ApiKey);
 
-                var base64EncryptedApiKey =
-                    Convert.ToBase64String(encryptor.TransformFinalBlock(apiKeyBytes, 0, apiKeyBytes.Length));
-
-                return base64EncryptedApiKey;
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(apiKeyBytes, 0, apiKeyBytes.Length));
             }
         }
 

@@ -10,16 +10,14 @@ namespace WelraRix.Eftpos.PayXCloudLink.Helpers
         public static string SerializeToXML(object obj)
         {
             // Serialize Payload 
-            string serializedObj = "";
             using (var sw = new System.IO.StringWriter())
             {
                 // The serializer is built from the runtime type, so a derived object writes its
                 // own members rather than those of the declared type.
                 var xs = new XmlSerializer(obj.GetType());
                 xs.Serialize(sw, obj);
-                serializedObj = sw.ToString();
+                return sw.ToString();
             }
-            return serializedObj;
         }
     }
 }
