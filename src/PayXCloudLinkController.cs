@@ -121,13 +121,13 @@ namespace WelraRix.Eftpos.PayXCloudLink
 				{
 					// Update the first form (PurchaseRefund etc) and close it
 					case EftposAction.eStatus.SUCCESS:
-						// Closing the form with PROGRESS lets DoTransaction start the recovery
-						// after the dialog returns.
 						_PurchaseRefundForm.DialogResult = DialogResult.OK;
 
 						break;
 					// Update the first form (PurchaseRefund etc) and close it
 					case EftposAction.eStatus.PROGRESS:
+						// Closing the form with PROGRESS lets DoTransaction start the recovery
+						// after the dialog returns.
 						_PurchaseRefundForm.DialogResult = DialogResult.OK;
 						break;
 					// Update the first form (Do Purchase/Refund etc) and leave it open
